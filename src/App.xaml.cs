@@ -1,0 +1,120 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Interop;
+using ConsoleApplication = System.Console;
+
+namespace GScriptStudio
+{
+    public class App : System.Windows.Application
+    {
+        private bool _contentLoaded;
+
+        [DllImport("dwmapi.dll")]
+        private static extern int DwmSetWindowAttribute(
+            IntPtr hwnd,
+            int attribute,
+            ref int attributeValue,
+            int attributeSize);
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            EventManager.RegisterClassHandler(
+                typeof(Window),
+                FrameworkElement.LoadedEvent,
+                new RoutedEventHandler(ApplyDarkTitleBar));
+
+            base.OnStartup(e);
+
+            if (CommandLineRunner.TryGetEditorSourcePath(e.Args, out var sourcePath))
+            {
+                MainWindow = new MainWindow(sourcePath);
+                MainWindow.Show();
+                return;
+            }
+
+            if (e.Args.Length > 0)
+            {
+                CommandLineConsole.AttachToParentOrAllocate();
+                var exitCode = CommandLineRunner.Run(e.Args, ConsoleApplication.Out, ConsoleApplication.Error);
+                Shutdown(exitCode);
+                return;
+            }
+
+            MainWindow = new MainWindow(null);
+            MainWindow.Show();
+        }
+
+        private static void ApplyDarkTitleBar(object sender, RoutedEventArgs e)
+        {
+            if (!(sender is Window window))
+            {
+                return;
+            }
+
+            var handle = new WindowInteropHelper(window).Handle;
+            if (handle == IntPtr.Zero)
+            {
+                return;
+            }
+
+            var useDarkMode = 1;
+            DwmSetWindowAttribute(handle, 20, ref useDarkMode, sizeof(int));
+        }
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.9.0")]
+        public void InitializeComponent()
+        {
+            if (_contentLoaded)
+            {
+                return;
+            }
+
+            _contentLoaded = true;
+            var resourceLocater = new System.Uri("/GScriptStudio;component/app.xaml", System.UriKind.Relative);
+            LoadComponent(this, resourceLocater);
+        }
+
+        [System.STAThread]
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.9.0")]
+        public static void Main()
+        {
+            App app = new App();
+            app.InitializeComponent();
+            app.Run();
+        }
+    }
+
+    internal static class CommandLineConsole
+    {
+        private const int AttachParentProcess = -1;
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool AttachConsole(int dwProcessId);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool AllocConsole();
+
+        public static void AttachToParentOrAllocate()
+        {
+            try
+            {
+                if (!AttachConsole(AttachParentProcess))
+                {
+                    AllocConsole();
+                }
+
+                ConsoleApplication.SetOut(new StreamWriter(ConsoleApplication.OpenStandardOutput(), Encoding.UTF8) { AutoFlush = true });
+                ConsoleApplication.SetError(new StreamWriter(ConsoleApplication.OpenStandardError(), Encoding.UTF8) { AutoFlush = true });
+            }
+            catch
+            {
+            }
+        }
+        
+    }
+}
