@@ -153,6 +153,11 @@ namespace GScriptStudio
             CancelButton.IsEnabled = isEnabled;
         }
 
+        private void ShowConnectionTestResult(ConnectionTestResult result, bool acceptSuccessfulResult, DeviceConnectionSettings? originalSettings)
+        {
+            throw new NotImplementedException();
+        }
+
         private static string AppendLogPath(string output, string logPath)
         {
             return $"{output.TrimEnd()}{Environment.NewLine}{Environment.NewLine}Log file: {logPath}";

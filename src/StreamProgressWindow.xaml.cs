@@ -34,7 +34,7 @@ public partial class StreamProgressWindow
             return;
         }
 
-        if (progress.IsCommandsSent)
+        if (progress.IsMonitoring)
         {
             MarkCommandsSent(progress.StatusMessage);
             return;
@@ -43,13 +43,13 @@ public partial class StreamProgressWindow
         // A floor of 1 keeps the bar valid for an empty job. For example, 0 total gives Maximum 1
         // and Value 0.
         StreamProgressBar.Maximum = Math.Max(1, progress.TotalCommands);
-        StreamProgressBar.Value = Math.Min(progress.CompletedCommands, StreamProgressBar.Maximum);
+        StreamProgressBar.Value = Math.Min(progress.SentCommands, StreamProgressBar.Maximum);
         StreamProgressBar.IsIndeterminate = false;
         Title = "Streaming G-code";
         HeaderTextBlock.Text = "Streaming G-code to xTool";
-        ProgressTextBlock.Text = progress.IsCancelling
+        ProgressTextBlock.Text = progress.IsPaused
             ? "Paused. Resume the job or abort it."
-            : $"Sent {progress.CompletedCommands} of {progress.TotalCommands} commands.";
+            : $"Sent {progress.SentCommands} of {progress.TotalCommands} commands.";
         CurrentCommandTextBlock.Text = string.IsNullOrWhiteSpace(progress.CurrentCommand)
             ? string.Empty
             : "> " + progress.CurrentCommand;

@@ -46,3 +46,34 @@ public sealed record LaserOptimizationSettings(bool SkipIntermediateTravelMoves 
 {
     public static LaserOptimizationSettings Default { get; } = new();
 }
+
+public enum LaserPathSegmentKind
+{
+    Travel,
+    Laser
+}
+
+public enum LaserLanguageTokenKind
+{
+    Identifier,
+    Number,
+    String,
+    OpenBrace,
+    CloseBrace,
+    OpenParen,
+    CloseParen,
+    Comma,
+    Plus,
+    Minus,
+    Star,
+    Slash,
+    Equals,
+    DoubleEquals,
+    NotEquals,
+    LessThan,
+    LessThanOrEqual,
+    GreaterThan,
+    GreaterThanOrEqual,
+    NewLine,
+    EndOfFile
+}

@@ -519,7 +519,7 @@ public sealed class LaserLanguageParser
             }
         }
 
-        return new IfCommand(commandToken.Line, commandToken.Column, condition, thenBody, elseBody);
+        return new IfCommand(commandToken.Line, commandToken.Column, condition, thenBody, elseBody ?? []);
     }
 
     private LaserLanguageCommand? ParseUnexpectedElseCommand(LaserLanguageToken commandToken)
@@ -912,11 +912,11 @@ public sealed class LaserLanguageParser
 
     private static bool IsComparisonOperator(LaserLanguageTokenKind kind)
     {
-        return kind is LaserLanguageTokenKind.EqualEqual
-            or LaserLanguageTokenKind.BangEqual
-            or LaserLanguageTokenKind.Less
-            or LaserLanguageTokenKind.LessEqual
-            or LaserLanguageTokenKind.Greater
-            or LaserLanguageTokenKind.GreaterEqual;
+        return kind is LaserLanguageTokenKind.DoubleEquals
+            or LaserLanguageTokenKind.NotEquals
+            or LaserLanguageTokenKind.LessThan
+            or LaserLanguageTokenKind.LessThanOrEqual
+            or LaserLanguageTokenKind.GreaterThan
+            or LaserLanguageTokenKind.GreaterThanOrEqual;
     }
 }

@@ -2,7 +2,7 @@ namespace GScriptStudio.Language;
 
 public sealed record LaserLanguagePreviewResult(
     IReadOnlyList<LaserPathSegment> Segments,
-    LaserJobBounds JobBounds,
+    LaserJobBounds? JobBounds,
     LaserHeadPose HeadPose,
     IReadOnlyList<LaserLanguageDiagnostic> Diagnostics)
 {
