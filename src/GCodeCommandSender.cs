@@ -15,15 +15,7 @@ public static class GCodeCommandSender
         double distanceMillimeters = 50,
         int feedRate = DefaultFeedRate)
     {
-        // WriteTimeout takes DefaultFeedRate, so writes time out after 1000 ms. ReadTimeout is 250
-        // ms, but the reads here use ReadExisting, which does not wait.
-        using var port = new SerialPort(settings.ComPort, settings.BaudRate, Parity.None, dataBits: 8, StopBits.One)
-        {
-            Handshake = Handshake.None,
-            NewLine = "\n",
-            ReadTimeout = 250,
-            WriteTimeout = DefaultFeedRate
-        };
+        using var port = CreatePort(settings);
 
         port.Open();
         Thread.Sleep(1500);
@@ -182,13 +174,7 @@ public static class GCodeCommandSender
         GCodeStreamControl? streamControl,
         CancellationToken cancellationToken)
     {
-        using var port = new SerialPort(settings.ComPort, settings.BaudRate, Parity.None, dataBits: 8, StopBits.One)
-        {
-            Handshake = Handshake.None,
-            NewLine = "\n",
-            ReadTimeout = 250,
-            WriteTimeout = DefaultFeedRate
-        };
+        using var port = CreatePort(settings);
 
         port.Open();
         // Attached before the try so the control can write realtime bytes during the whole stream.
@@ -378,6 +364,23 @@ public static class GCodeCommandSender
         }
     }
 
+    /// <summary>
+    /// Builds the port that the device jobs and the connection test open: 8 data bits, no parity,
+    /// one stop bit, no handshake.
+    /// </summary>
+    internal static SerialPort CreatePort(DeviceConnectionSettings settings)
+    {
+        // WriteTimeout takes DefaultFeedRate, so writes time out after 1000 ms. ReadTimeout is 250
+        // ms, but the reads here use ReadExisting, which does not wait.
+        return new SerialPort(settings.ComPort, settings.BaudRate, Parity.None, dataBits: 8, StopBits.One)
+        {
+            Handshake = Handshake.None,
+            NewLine = "\n",
+            ReadTimeout = 250,
+            WriteTimeout = DefaultFeedRate
+        };
+    }
+
     private static void RunStreamCleanup(SerialPort port, StringBuilder output)
     {
         foreach (var cleanupCommand in BuildStreamCleanupCommands())
@@ -467,7 +470,7 @@ public static class GCodeCommandSender
     /// Sends the realtime '?' with no newline. It stops at a '&gt;' closing a status report, at
     /// "MPos:", or at ok/error, and waits at most 1 s.
     /// </summary>
-    private static string ReadStatus(SerialPort port)
+    internal static string ReadStatus(SerialPort port)
     {
         port.Write("?");
         var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(1);

@@ -153,9 +153,35 @@ namespace GScriptStudio
             CancelButton.IsEnabled = isEnabled;
         }
 
+        /// <summary>
+        /// Logs the transcript and shows it with the log path. A scan (acceptSuccessfulResult) puts
+        /// the port and baud it found into the fields, which Save then keeps.
+        /// </summary>
         private void ShowConnectionTestResult(ConnectionTestResult result, bool acceptSuccessfulResult, DeviceConnectionSettings? originalSettings)
         {
-            throw new NotImplementedException();
+            string logPath = AppLogService.WriteTranscript("connection-test", result.Output);
+            TestOutputTextBox.Text = AppendLogPath(result.Output, logPath);
+
+            if (result is not { IsConnected: true, PortName: string portName, BaudRate: int baudRate })
+            {
+                SetStatus("No device answered. See the output below.", GetThemeBrush("AppDangerBrush"));
+                return;
+            }
+
+            string status = $"Connected on {portName} at {baudRate} baud.";
+            if (acceptSuccessfulResult)
+            {
+                ComPortTextBox.Text = portName;
+                BaudRateComboBox.Text = baudRate.ToString();
+
+                DeviceConnectionSettings foundSettings = new DeviceConnectionSettings(portName, baudRate);
+                if (originalSettings is null || !SettingsMatch(foundSettings, originalSettings))
+                {
+                    status += " Save keeps these new settings.";
+                }
+            }
+
+            SetStatus(status, GetThemeBrush("AppSuccessBrush"));
         }
 
         private static string AppendLogPath(string output, string logPath)
