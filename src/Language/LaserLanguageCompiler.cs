@@ -162,7 +162,8 @@ public sealed class LaserLanguageCompiler
                     break;
                 case ProcedureCallCommand call:
                     var procedure = procedures[call.Name];
-                    Call(call.Line, call.Column, procedure.Name, procedure.Parameters, call.Arguments.Select(argument => Evaluate(argument.Expression)).ToList(), () => ExecuteCommands(procedure.Commands));
+                    var arguments = call.Arguments.Select(argument => Evaluate(argument.Expression)).ToList();
+                    Call(call.Line, call.Column, procedure.Name, procedure.Parameters, arguments, () => ExecuteCommands(procedure.Commands));
                     break;
                 case UnitsCommand units:
                     unitScale = units.Unit.ToLowerInvariant() switch
@@ -255,13 +256,9 @@ public sealed class LaserLanguageCompiler
         private void Assign(AssignmentCommand assignment)
         {
             var value = Evaluate(assignment.Value.Expression);
-            if (callScope is not null && callScope.ContainsKey(assignment.Name))
+            if (FindVariableScope(assignment.Name) is { } scope)
             {
-                callScope[assignment.Name] = value;
-            }
-            else if (globals.ContainsKey(assignment.Name))
-            {
-                globals[assignment.Name] = value;
+                scope[assignment.Name] = value;
             }
             else if (constants.ContainsKey(assignment.Name))
             {
@@ -271,6 +268,19 @@ public sealed class LaserLanguageCompiler
             {
                 throw Error(assignment, $"Unknown name '{assignment.Name}'.");
             }
+        }
+
+        /// <summary>
+        /// The nearest scope that holds the variable: the call's own, then the global one.
+        /// </summary>
+        private Dictionary<string, double>? FindVariableScope(string name)
+        {
+            if (callScope is not null && callScope.ContainsKey(name))
+            {
+                return callScope;
+            }
+
+            return globals.ContainsKey(name) ? globals : null;
         }
 
         /// <summary>
@@ -539,14 +549,9 @@ public sealed class LaserLanguageCompiler
 
         private double ReadName(LaserLanguageConstantExpression name)
         {
-            if (callScope is not null && callScope.TryGetValue(name.Name, out var local))
+            if (FindVariableScope(name.Name) is { } scope)
             {
-                return local;
-            }
-
-            if (globals.TryGetValue(name.Name, out var global))
-            {
-                return global;
+                return scope[name.Name];
             }
 
             return constants.TryGetValue(name.Name, out var constant)
