@@ -210,9 +210,9 @@ public static class GCodeCommandSender
                     break;
                 }
 
-                // Blocks here between commands while paused. The index is not advanced, so resume
-                // continues with the same command that had not yet been sent.
-                while (streamControl?.IsPauseRequested == true)
+                // Blocks here between commands while paused, until resume or cancellation. The index
+                // is not advanced, so resume continues with the same command that had not yet been sent.
+                while (streamControl?.IsPauseRequested == true && !cancellationToken.IsCancellationRequested)
                 {
                     progress?.Report(new GCodeStreamProgress(
                         SentCommands: index,

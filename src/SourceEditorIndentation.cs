@@ -99,9 +99,9 @@ namespace GScriptStudio
             int safeSelectionLength = Math.Clamp(selectionLength, 0, text.Length - safeSelectionStart);
             int selectionEnd = safeSelectionStart + safeSelectionLength;
             int lineRangeStart = GetLineStart(text, safeSelectionStart);
-            // The last line is found from the last selected character, so a selection ending just
-            // after a line break does not touch the following line.
-            int lineRangeEnd = GetLineStart(text, GetLastSelectedLineCharacterIndex(text, safeSelectionStart, selectionEnd));
+            // The last line is found from the caret just after the last selected character, so a
+            // selection ending just after a line break does not touch the following line.
+            int lineRangeEnd = GetLineStart(text, GetLastSelectedLineCharacterIndex(text, safeSelectionStart, selectionEnd) + 1);
             var builder = new System.Text.StringBuilder(text);
             int selectionStartDelta = 0;
             int selectionLengthDelta = 0;
@@ -116,13 +116,14 @@ namespace GScriptStudio
                     : UnindentLine(builder, lineStart);
 
                 // Only the first line can start before the selection. Its change moves the
-                // selection start, and every line's change counts toward the length.
+                // selection start, and every line's change counts toward the length. A removal
+                // counts only up to a selection start or end that lies inside it.
                 if (lineStart < safeSelectionStart)
                 {
-                    selectionStartDelta += delta;
+                    selectionStartDelta += Math.Max(delta, lineStart - safeSelectionStart);
                 }
 
-                selectionLengthDelta += delta;
+                selectionLengthDelta += Math.Max(delta, lineStart - selectionEnd);
                 lineRangeEnd += delta;
 
                 lineStart = GetNextLineStart(builder, lineStart);
@@ -186,14 +187,14 @@ namespace GScriptStudio
         private static int GetLineStart(string text, int characterIndex)
         {
             int safeCharacterIndex = Math.Clamp(characterIndex, 0, text.Length);
-            // At the end of the text, step back one character so LastIndexOf gets a start index
-            // inside the string. A trailing '\n' then still yields the empty line after it.
-            if (safeCharacterIndex == text.Length && safeCharacterIndex > 0)
+            // The search starts one character before the caret, so a caret on its own line's '\n'
+            // stays on that line, and a trailing '\n' still yields the empty line after it.
+            if (safeCharacterIndex == 0)
             {
-                safeCharacterIndex--;
+                return 0;
             }
 
-            int lineBreakIndex = text.LastIndexOf('\n', Math.Max(0, safeCharacterIndex));
+            int lineBreakIndex = text.LastIndexOf('\n', safeCharacterIndex - 1);
             return lineBreakIndex < 0 ? 0 : lineBreakIndex + 1;
         }
 
@@ -202,7 +203,7 @@ namespace GScriptStudio
             int safeEndExclusive = Math.Max(selectionStart, selectionEnd - 1);
             // The '\n' is dropped before the '\r', so a selection ending on "\r\n" falls back onto
             // the text of its own line.
-            if (safeEndExclusive > 0 && safeEndExclusive < text.Length && text[safeEndExclusive] == '\n')
+            if (safeEndExclusive < text.Length && text[safeEndExclusive] == '\n')
             {
                 safeEndExclusive--;
             }

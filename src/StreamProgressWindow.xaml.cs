@@ -146,11 +146,15 @@ public partial class StreamProgressWindow
         }
 
         // While still streaming, cancel the close and pause instead, the same as the Pause button.
+        // During an abort, when Abort is disabled, the close is only cancelled.
         if (!canClose)
         {
             e.Cancel = true;
-            MarkPaused();
-            PauseRequested?.Invoke(this, EventArgs.Empty);
+            if (AbortStreamButton.IsEnabled)
+            {
+                MarkPaused();
+                PauseRequested?.Invoke(this, EventArgs.Empty);
+            }
         }
 
         base.OnClosing(e);

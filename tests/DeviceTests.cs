@@ -114,6 +114,20 @@ public sealed class DeviceTests(LaserDeviceFixture device)
     }
 
     [Fact]
+    public async Task StreamWithControl_CancelWhilePausedCleansUpAndEnds()
+    {
+        var control = new GCodeStreamControl();
+        control.RequestPause();
+
+        var stream = Task.Run(() => GCodeCommandSender.StreamCompiledProgram(device.Settings, "G0 X1\n", null, control, new CancellationToken(canceled: true)));
+        var ended = await Task.WhenAny(stream, Task.Delay(TimeSpan.FromSeconds(15))) == stream;
+        control.RequestAbort();
+
+        Assert.True(ended);
+        Assert.Contains($"{NewLine}Streaming cancelled by user.{NewLine}Attempting stream cleanup:{NewLine}> G92.1{NewLine}ok", await stream);
+    }
+
+    [Fact]
     public void StreamFrameJob_SendsTheFrameMoves()
     {
         var transcript = GCodeCommandSender.StreamFrameJob(device.Settings, 30, 20, progress: null, streamControl: null, CancellationToken.None);

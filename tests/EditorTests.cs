@@ -74,6 +74,17 @@ public sealed class EditorTests : IDisposable
     }
 
     [Theory]
+    [InlineData("  a\n  b", 3, "a\n  b", 1)]
+    [InlineData("    x", 1, "  x", 0)]
+    [InlineData("\n  x", 0, "\n  x", 0)]
+    public void UnindentAtACaretOnItsLineBreakOrInsideTheIndentKeepsThatLineAndCaret(string text, int caret, string expectedText, int expectedCaret)
+    {
+        var edit = SourceEditorIndentation.UnindentSelectedLines(text, caret, 0);
+
+        Assert.Equal(new SourceEditorIndentationEdit(expectedText, expectedCaret, 0), edit);
+    }
+
+    [Theory]
     [InlineData("abcd", 0, 4, 2)]
     [InlineData("xy\na", 3, 4, 1)]
     [InlineData("\tb", 0, 2, 1)]
@@ -86,6 +97,7 @@ public sealed class EditorTests : IDisposable
     [InlineData("", 0, "", "")]
     [InlineData("a\n\t b", 5, "\t ", "")]
     [InlineData("    x", 1, "    ", "   x")]
+    [InlineData("  a\nb", 3, "  ", "\nb")]
     public void NewLineCopiesTheWholeIndentOfTheCaretLine(string text, int caret, string indent, string rest)
     {
         var edit = SourceEditorIndentation.InsertIndentedNewLine(text, caret);

@@ -219,13 +219,13 @@ public sealed class GCodeProgramWriter
             var ay = Y - StartY;
             var bx = next.X - next.StartX;
             var by = next.Y - next.StartY;
-            // Segments merge only if they are collinear (the cross product is near zero) and point
-            // the same way (positive dot product). For example, (0,0)->(1,0) followed by
-            // (1,0)->(3,0) gives cross 0 and dot 2, so it becomes (0,0)->(3,0). A reversal like
-            // (1,0)->(0,0) has dot -1 and is kept.
+            // Segments merge only if they are collinear (the cross product over both lengths, the
+            // sine of the turn, is near zero) and point the same way (positive dot product). For
+            // example, (0,0)->(1,0) followed by (1,0)->(3,0) gives cross 0 and dot 2, so it becomes
+            // (0,0)->(3,0). A reversal like (1,0)->(0,0) has dot -1 and is kept.
             var cross = ax * by - ay * bx;
             var dot = ax * bx + ay * by;
-            return AreClose(cross, 0) && dot > 0;
+            return AreClose(cross / Math.Sqrt((ax * ax + ay * ay) * (bx * bx + by * by)), 0) && dot > 0;
         }
 
         public LinearMoveGCodeLine CoalesceWith(LinearMoveGCodeLine next)

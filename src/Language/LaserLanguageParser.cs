@@ -86,10 +86,15 @@ public sealed class LaserLanguageParser
                     diagnostics.Add(new LaserLanguageDiagnostic(Current.Line, Current.Column, "Unexpected closing brace."));
                 }
 
-                // The brace is consumed even when it is unexpected at the top level. Without this
-                // the loop would see the same token forever.
+                // The brace is consumed even when it is unexpected at the top level, where parsing
+                // goes on after it. Without this the loop would see the same token forever.
                 position++;
-                return commands;
+                if (isBlock)
+                {
+                    return commands;
+                }
+
+                continue;
             }
 
             var command = ParseCommand(isBlock);
