@@ -240,8 +240,7 @@ public partial class MainWindow : Window
             }
             else
             {
-                var lineStart = start == 0 ? 0 : text.LastIndexOf('\n', start - 1) + 1;
-                var spaces = SourceEditorIndentation.CreateTabStopSpaces(text, lineStart, start);
+                var spaces = SourceEditorIndentation.CreateTabStopSpaces(text, SourceEditorIndentation.GetLineStart(text, start), start);
                 EditorTextBox.SelectedText = spaces;
                 EditorTextBox.Select(start + spaces.Length, 0);
             }

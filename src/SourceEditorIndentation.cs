@@ -184,7 +184,7 @@ namespace GScriptStudio
             return -spaceCount;
         }
 
-        private static int GetLineStart(string text, int characterIndex)
+        public static int GetLineStart(string text, int characterIndex)
         {
             int safeCharacterIndex = Math.Clamp(characterIndex, 0, text.Length);
             // The search starts one character before the caret, so a caret on its own line's '\n'
