@@ -8,10 +8,8 @@ using ConsoleApplication = System.Console;
 
 namespace GScriptStudio
 {
-    public class App : System.Windows.Application
+    public partial class App : System.Windows.Application
     {
-        private bool _contentLoaded;
-
         [DllImport("dwmapi.dll")]
         private static extern int DwmSetWindowAttribute(
             IntPtr hwnd,
@@ -62,30 +60,6 @@ namespace GScriptStudio
 
             var useDarkMode = 1;
             DwmSetWindowAttribute(handle, 20, ref useDarkMode, sizeof(int));
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.9.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-
-            _contentLoaded = true;
-            var resourceLocater = new System.Uri("/GScriptStudio;component/app.xaml", System.UriKind.Relative);
-            LoadComponent(this, resourceLocater);
-        }
-
-        [System.STAThread]
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.9.0")]
-        public static void Main()
-        {
-            App app = new App();
-            app.InitializeComponent();
-            app.Run();
         }
     }
 
