@@ -4,7 +4,6 @@ using System.Text;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
-using ConsoleApplication = System.Console;
 
 namespace GScriptStudio
 {
@@ -36,7 +35,7 @@ namespace GScriptStudio
             if (e.Args.Length > 0)
             {
                 CommandLineConsole.AttachToParentOrAllocate();
-                var exitCode = CommandLineRunner.Run(e.Args, ConsoleApplication.Out, ConsoleApplication.Error);
+                var exitCode = CommandLineRunner.Run(e.Args, Console.Out, Console.Error);
                 Shutdown(exitCode);
                 return;
             }
@@ -82,8 +81,8 @@ namespace GScriptStudio
                     AllocConsole();
                 }
 
-                ConsoleApplication.SetOut(new StreamWriter(ConsoleApplication.OpenStandardOutput(), Encoding.UTF8) { AutoFlush = true });
-                ConsoleApplication.SetError(new StreamWriter(ConsoleApplication.OpenStandardError(), Encoding.UTF8) { AutoFlush = true });
+                Console.SetOut(new StreamWriter(Console.OpenStandardOutput(), Encoding.UTF8) { AutoFlush = true });
+                Console.SetError(new StreamWriter(Console.OpenStandardError(), Encoding.UTF8) { AutoFlush = true });
             }
             catch
             {
