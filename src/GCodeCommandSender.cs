@@ -370,14 +370,14 @@ public static class GCodeCommandSender
     /// </summary>
     internal static SerialPort CreatePort(DeviceConnectionSettings settings)
     {
-        // WriteTimeout takes DefaultFeedRate, so writes time out after 1000 ms. ReadTimeout is 250
-        // ms, but the reads here use ReadExisting, which does not wait.
+        // Writes time out after 1000 ms. ReadTimeout is 250 ms, but the reads here use
+        // ReadExisting, which does not wait.
         return new SerialPort(settings.ComPort, settings.BaudRate, Parity.None, dataBits: 8, StopBits.One)
         {
             Handshake = Handshake.None,
             NewLine = "\n",
             ReadTimeout = 250,
-            WriteTimeout = DefaultFeedRate
+            WriteTimeout = 1000
         };
     }
 
