@@ -63,7 +63,7 @@ public partial class StreamProgressWindow
         StreamProgressBar.IsIndeterminate = false;
         Title = "Paused";
         HeaderTextBlock.Text = "Paused";
-        CancelStreamButton.IsEnabled = false;
+        PauseStreamButton.IsEnabled = false;
         ResumeStreamButton.IsEnabled = true;
         AbortStreamButton.IsEnabled = true;
         CloseStreamButton.IsEnabled = commandsSent;
@@ -75,7 +75,7 @@ public partial class StreamProgressWindow
         StreamProgressBar.IsIndeterminate = commandsSent;
         Title = commandsSent ? "Monitoring machine" : "Streaming G-code";
         HeaderTextBlock.Text = commandsSent ? "Monitoring machine" : "Streaming G-code to xTool";
-        CancelStreamButton.IsEnabled = true;
+        PauseStreamButton.IsEnabled = true;
         ResumeStreamButton.IsEnabled = false;
         AbortStreamButton.IsEnabled = true;
         CloseStreamButton.IsEnabled = commandsSent;
@@ -89,7 +89,7 @@ public partial class StreamProgressWindow
         StreamProgressBar.IsIndeterminate = false;
         Title = "Aborting job";
         HeaderTextBlock.Text = "Aborting job";
-        CancelStreamButton.IsEnabled = false;
+        PauseStreamButton.IsEnabled = false;
         ResumeStreamButton.IsEnabled = false;
         AbortStreamButton.IsEnabled = false;
         CloseStreamButton.IsEnabled = false;
@@ -103,7 +103,7 @@ public partial class StreamProgressWindow
         StreamProgressBar.Value = StreamProgressBar.Maximum;
         Title = "Monitoring machine";
         HeaderTextBlock.Text = "Monitoring machine";
-        CancelStreamButton.IsEnabled = true;
+        PauseStreamButton.IsEnabled = true;
         ResumeStreamButton.IsEnabled = false;
         AbortStreamButton.IsEnabled = true;
         CloseStreamButton.IsEnabled = true;
@@ -120,7 +120,7 @@ public partial class StreamProgressWindow
         StreamProgressBar.Value = StreamProgressBar.Maximum;
         Title = "Machine done";
         HeaderTextBlock.Text = "Job complete";
-        CancelStreamButton.IsEnabled = false;
+        PauseStreamButton.IsEnabled = false;
         ResumeStreamButton.IsEnabled = false;
         AbortStreamButton.IsEnabled = false;
         CloseStreamButton.IsEnabled = true;
@@ -160,7 +160,7 @@ public partial class StreamProgressWindow
         base.OnClosing(e);
     }
 
-    private void CancelStreamButton_Click(object sender, RoutedEventArgs e)
+    private void PauseStreamButton_Click(object sender, RoutedEventArgs e)
     {
         MarkPaused();
         PauseRequested?.Invoke(this, EventArgs.Empty);
