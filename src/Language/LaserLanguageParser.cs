@@ -1,5 +1,4 @@
 using System.Globalization;
-using GScriptStudio.Language;
 
 namespace GScriptStudio.Language;
 
@@ -912,7 +911,7 @@ public sealed class LaserLanguageParser
     /// </summary>
     private static bool IsLikelyFunctionCallFirstArgument(LaserLanguageNumberArgument argument)
     {
-        return argument?.Expression is LaserLanguageFunctionExpression;
+        return argument.Expression is LaserLanguageFunctionExpression;
     }
 
     private static bool IsComparisonOperator(LaserLanguageTokenKind kind)
