@@ -200,20 +200,20 @@ namespace GScriptStudio
 
         private static int GetLastSelectedLineCharacterIndex(string text, int selectionStart, int selectionEnd)
         {
-            int safeEndExclusive = Math.Max(selectionStart, selectionEnd - 1);
+            int lastCharacterIndex = Math.Max(selectionStart, selectionEnd - 1);
             // The '\n' is dropped before the '\r', so a selection ending on "\r\n" falls back onto
             // the text of its own line.
-            if (safeEndExclusive < text.Length && text[safeEndExclusive] == '\n')
+            if (lastCharacterIndex < text.Length && text[lastCharacterIndex] == '\n')
             {
-                safeEndExclusive--;
+                lastCharacterIndex--;
             }
 
-            if (safeEndExclusive > 0 && safeEndExclusive < text.Length && text[safeEndExclusive] == '\r')
+            if (lastCharacterIndex > 0 && lastCharacterIndex < text.Length && text[lastCharacterIndex] == '\r')
             {
-                safeEndExclusive--;
+                lastCharacterIndex--;
             }
 
-            return safeEndExclusive;
+            return lastCharacterIndex;
         }
 
         private static int GetNextLineStart(System.Text.StringBuilder builder, int lineStart)
